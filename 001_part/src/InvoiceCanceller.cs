@@ -110,14 +110,14 @@ public class InvoiceCanceller
             return;
         }
 
-        xml_key = R.file_bytes (AR_KEY);
+        xml_key = CfdiUtil.file_bytes (AR_KEY);
         b = ((xml_key != null) && (xml_key.Length > 0));
         if (b == false) {
             WriteLog ("Archivo " + AR_KEY + " vacio");
             return;
         }
 
-        xml_cer = R.file_bytes (AR_CER);
+        xml_cer = CfdiUtil.file_bytes (AR_CER);
         b = ((xml_cer != null) && (xml_cer.Length > 0));
         if (b == false) {
             WriteLog ("Archivo " + AR_CER + " vacio");
@@ -125,7 +125,7 @@ public class InvoiceCanceller
         }
 
 
-        s = R.fecha_xml (DateTime.Now);
+        s = CfdiUtil.fecha_xml (DateTime.Now);
         // Both passwords are masked so they never reach the log file.
         WriteLog ("User=" + USER + "  pwd1=***   RFC=" + RFC + "  UUID=" + UUID + "   arch-key=" + AR_KEY + "    arch-cer=" + AR_CER + "  Pwd_key=***" + " Host="+host);
         err = "";
@@ -136,10 +136,10 @@ public class InvoiceCanceller
         string RESPONSE = "3" + "\n" + "Error";
 
 
-        acuse = H.cancela_uuid (host, USER, PASSWORD, RFC,
+        acuse = CfdiRestService.cancela_uuid (host, USER, PASSWORD, RFC,
                                 UUID, pwd_k, xml_key, xml_cer,
                                 "S",
-                                ref err);
+                                out err);
 
         if (err != "")
         {
@@ -182,7 +182,7 @@ public class InvoiceCanceller
 
             ACUSE = System.Text.Encoding.UTF8.GetBytes (acuse_cancelar);
 
-            s  = R.saveFile5 (temp_npdf, ACUSE);
+            s  = CfdiUtil.saveFile5 (temp_npdf, ACUSE);
             if (s != "")
             {
                 WriteLog("\nError Grabar archivo Acuse XML de cancelacion " + temp_npdf + "  " + s + "\n");
@@ -211,7 +211,7 @@ public class InvoiceCanceller
                 File.Delete(temp_npdf);
             }
 
-            s = R.saveFile5 (temp_npdf, data);
+            s = CfdiUtil.saveFile5 (temp_npdf, data);
             if (s != "")
             {
                 WriteLog("\nError Grabar archivo PDF " + temp_npdf + "\n");
@@ -230,7 +230,7 @@ public class InvoiceCanceller
 
         ACUSE = System.Text.Encoding.UTF8.GetBytes (RESPONSE);
 
-        s  = R.saveFile5 (temp_nsat, ACUSE);
+        s  = CfdiUtil.saveFile5 (temp_nsat, ACUSE);
 
     }
 

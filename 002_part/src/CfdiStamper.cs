@@ -49,7 +49,7 @@ string[] correos=email.Split(';');
 bool todos=true;
 if (correos==null || correos.Length<=0) todos=false; else
 foreach (string email1 in correos)
-if (!R.valida_email(email1)) todos=false;
+if (!CfdiUtil.valida_email(email1)) todos=false;
 if (!todos) { LogMessage("Email invalido "+email); return; }
 }
 
@@ -64,8 +64,8 @@ if (!File.Exists(arch_txt)) err="No hay Archivo "+arch_txt; else
 StreamReader sr=new StreamReader(arch_txt,enc1,true);
 ini=sr.ReadToEnd();
 sr.Close();
-byte[]	cert=R.file_bytes(arch_cer); 
-byte[]	key = R.file_bytes(arch_key); 
+byte[]	cert=CfdiUtil.file_bytes(arch_cer); 
+byte[]	key = CfdiUtil.file_bytes(arch_key); 
 
 if (ini=="")	err=arch_txt+"  vacio"; else
 if (cert==null || cert.Length<=0) err=arch_cer+"  vacio"; else
@@ -114,7 +114,7 @@ if (res!="")
 	path=arch_txt+".xml";
 	if (File.Exists(path)) File.Delete(path);
 	dec_key=Encoding.UTF8.GetBytes(res);
-	R.saveFile5(path,dec_key);
+	CfdiUtil.saveFile5(path,dec_key);
 	}
 
 LogMessage(err);
@@ -122,13 +122,13 @@ LogMessage(err);
 path=arch_txt+".sat";
 if (File.Exists(path)) File.Delete(path);
 dec_key=Encoding.UTF8.GetBytes(err);
-err=R.saveFile5(path,dec_key);
+err=CfdiUtil.saveFile5(path,dec_key);
 
 if (dec_pdf!=null && dec_pdf.Length > 0)
 {
 	path=arch_txt+".pdf";
 	if (File.Exists(path)) File.Delete(path);
-	err=R.saveFile5(path,dec_pdf);
+	err=CfdiUtil.saveFile5(path,dec_pdf);
 }
 
 TimeSpan tardo=DateTime.Now.Subtract(t_ini);
@@ -152,7 +152,7 @@ return;
 // holds the message without a status code.
 path=arch_txt+".sat";
 if (File.Exists(path)) File.Delete(path);
-R.saveFile5(path,Encoding.UTF8.GetBytes(err));
+CfdiUtil.saveFile5(path,Encoding.UTF8.GetBytes(err));
 }
 catch (Exception ex) { Console.WriteLine("Error "+ex.ToString()); }
 }
@@ -162,16 +162,16 @@ public static void LogMessage(String s) { Console.WriteLine(s); }
 //-----------------------------------------------
 public static string get_uuid(string xml1)
 {
-string	uuid=R.get_xml(xml1,"UUID");
-DateTime fec_t=R.str_dt(R.get_xml(xml1,"FechaTimbrado"));
-string	selloSAT=R.get_xml(xml1,"selloSAT");
-string	noCertificadoSAT=R.get_xml(xml1,"noCertificadoSAT");
-string	sello=R.get_xml(xml1,"sello=");
-string	noCertificado=R.get_xml(xml1,"noCertificado=");
-string	cadena_sat=R.gen_cadena_tim(uuid,fec_t,sello,noCertificadoSAT);
+string	uuid=CfdiUtil.get_xml(xml1,"UUID");
+DateTime fec_t=CfdiUtil.str_dt(CfdiUtil.get_xml(xml1,"FechaTimbrado"));
+string	selloSAT=CfdiUtil.get_xml(xml1,"selloSAT");
+string	noCertificadoSAT=CfdiUtil.get_xml(xml1,"noCertificadoSAT");
+string	sello=CfdiUtil.get_xml(xml1,"sello=");
+string	noCertificado=CfdiUtil.get_xml(xml1,"noCertificado=");
+string	cadena_sat=CfdiUtil.gen_cadena_tim(uuid,fec_t,sello,noCertificadoSAT);
 string	res;
 res="UUID="+uuid+
-"\nFECHA-TIMBRE="+R.fecha_xml(fec_t)+
+"\nFECHA-TIMBRE="+CfdiUtil.fecha_xml(fec_t)+
 "\nSERIE-SAT="+noCertificadoSAT+
 "\nSELLO-SAT="+selloSAT+
 "\nCADENA-TIMBRE="+cadena_sat+
@@ -233,7 +233,7 @@ string	arch="";
 arch=rfc+".jpg";
 if (File.Exists(arch))
 	{
-	byte[]	buf=R.file_bytes(arch);
+	byte[]	buf=CfdiUtil.file_bytes(arch);
 	if (buf!=null)
 		{
 		try{ logo=Convert.ToBase64String(buf); }
@@ -244,7 +244,7 @@ if (File.Exists(arch))
 arch=rfc+".y";
 if (File.Exists(arch))
 	{
-	arch=R.lee_arch_ut8(arch);
+	arch=CfdiUtil.lee_arch_ut8(arch);
 	string[] ToKens=arch.Split(',');
 	// String.Split always yields at least one element, so this check never returns.
 	if (ToKens.Length <= 0) return;

@@ -45,12 +45,12 @@ namespace lib_canc2
                 
                 StringBuilder sb = new StringBuilder();
                 sb.Append(@"<Cancelacion xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""  RfcEmisor=""" + 
-                           lib_r.R.xml_encode(emp_rfc,'X') + @""" Fecha=""" + lib_r.R.fecha_xml(DateTime.Now) + @""" xmlns=""http://cancelacfd.sat.gob.mx"">");
+                           lib_r.CfdiUtil.xml_encode(emp_rfc,'X') + @""" Fecha=""" + lib_r.CfdiUtil.fecha_xml(DateTime.Now) + @""" xmlns=""http://cancelacfd.sat.gob.mx"">");
 
                 
                 foreach (string u_1 in u1) {
                     msg = u_1.ToUpper();
-                    if (!lib_r.R.valida_uuid(msg)) return "UUID " + msg + "  Invalida" ;
+                    if (!lib_r.CfdiUtil.valida_uuid(msg)) return "UUID " + msg + "  Invalida" ;
                     sb.Append("<Folios>");
                     sb.Append("<UUID>" + msg + "</UUID>");
                     sb.Append("</Folios>");
@@ -68,7 +68,7 @@ namespace lib_canc2
                      msg = cancela_java(xml, key, cer, pve , out s_1);
 
                      if (msg!="") {
-                       lib_r.R.log3("lib_canc2","Error firmar peticion Cancelacion  RFC=" + emp_rfc + "   Java "  + msg);
+                       lib_r.CfdiUtil.WriteLogFile("lib_canc2","Error firmar peticion Cancelacion  RFC=" + emp_rfc + "   Java "  + msg);
                        return "Error Firmar peticion de Cancelacion " + msg;
                      }
                 }
@@ -143,7 +143,7 @@ namespace lib_canc2
             if (xml_acuse.Contains("CodEstatus")) {
                emp_rfc=lib_canc2.CAN2.get_xml_val(xml_acuse, "CodEstatus");
                
-               return "Error en SAT= " + emp_rfc + "  " + R.err_sat(emp_rfc);
+               return "Error en SAT= " + emp_rfc + "  " + CfdiUtil.err_sat(emp_rfc);
             }
             if (!xml_acuse.Contains("<Folios")) {
                return  "Error en SAT, No hay Folios devueltos";   

@@ -149,7 +149,7 @@ namespace lib_canc3
                 for (int i = 0; i < uUID1.Length; i++)
                 {
                     iok = pdfi.pg_text(uUID1[i], 60, y);
-                    iok = pdfi.pg_text(IdEstatusUUID1[i] + "  " + lib_r.R.err_sat(IdEstatusUUID1[i]) , 1000, y);
+                    iok = pdfi.pg_text(IdEstatusUUID1[i] + "  " + lib_r.CfdiUtil.err_sat(IdEstatusUUID1[i]) , 1000, y);
                     y += (int)(60);
                 }
 

@@ -49,7 +49,7 @@ public static string lee_arch(string arch)  /* lee un archivo y lo pasa a un str
 {byte[] buf;
  buf = file_bytes(arch);
  if(buf==null) return "";
- string s = SqlUtil.byte_str(buf,0,buf.Length);
+ string s = Q.byte_str(buf,0,buf.Length);
  return s;
 }
 
@@ -161,7 +161,7 @@ public static string delFile3(string dir,string rfc,string fech,string uuid,stri
 
 public static void WriteLogFile(string tipo,string buf)
 {try{
- string yyyymmdd=SqlUtil.editf("aaaa-mm-dd");
+ string yyyymmdd=Q.editf("aaaa-mm-dd");
  string dir_cfdi=AppConfig.disco + "/cfdi/" + yyyymmdd;
  if(!Directory.Exists(dir_cfdi)) Directory.CreateDirectory(dir_cfdi);
  dir_cfdi=dir_cfdi + "/log";
@@ -254,12 +254,12 @@ public static DateTime str_dt(string s)
  if(v[0][1]=='/') v[0]="0"+v[0];
  if(v[1][1]==':') v[1]="0"+v[1];
  int yyyy,mm,dd,hora,mi,seg;
- yyyy = SqlUtil.char_to_num(v[0].Substring( from_d, 4));
- mm = SqlUtil.char_to_num(v[0].Substring( to_d, 2));
- dd = SqlUtil.char_to_num(v[0].Substring( from_d1, 2));
- hora = SqlUtil.char_to_num(v[1].Substring( to_h, 2));
- mi = SqlUtil.char_to_num(v[1].Substring( to_m, 2));
- seg = SqlUtil.char_to_num(v[1].Substring(to_s, 2));
+ yyyy = Q.char_to_num(v[0].Substring( from_d, 4));
+ mm = Q.char_to_num(v[0].Substring( to_d, 2));
+ dd = Q.char_to_num(v[0].Substring( from_d1, 2));
+ hora = Q.char_to_num(v[1].Substring( to_h, 2));
+ mi = Q.char_to_num(v[1].Substring( to_m, 2));
+ seg = Q.char_to_num(v[1].Substring(to_s, 2));
  if(yyyy < 1900) return er1;
  if(mm < 1 ||mm > 12) return er1;
  if(dd < 1 || dd > 31) return er1;
@@ -290,7 +290,7 @@ public static DateTime str_dt2(string s)
 
 public static string fecha_xml(DateTime f1)
 {string z;
- z=SqlUtil.editf(f1,"aaaa-mm-dd hh:mm:ss");
+ z=Q.editf(f1,"aaaa-mm-dd hh:mm:ss");
  // Turns "2011-10-05 17:10:37" into "2011-10-05T17:10:37", the form used inside the stamp string.
  z= z.Substring( 0, 10)  + 'T'  + z.Substring( 11);
  return z;
@@ -302,15 +302,15 @@ public static string fecha_xml(DateTime f1)
 
 public static string LogToDatabase(SqlSession e2,string prog,string rfc,string desc)
 {string d;
- d=SqlUtil.sql_encode(desc);
+ d=Q.sql_encode(desc);
  // Trims the encoded text to 3999 characters, so it is cut after sql_encode and an escape sequence
  // can be split.
  if(d.Length > 4000) d=d.Substring(0 ,3999); 
  string n="insert into efact_log.log3(lg_hora,lg_prog,lg_rfc,lg_desc) values (";
- n = n + SqlUtil.sql(SqlUtil.editf(DateTime.Now ,"aaaa-mm-dd hh:mm:ss")) + ",";
- n = n + SqlUtil.sql(prog) + ",";
- n = n + SqlUtil.sql(rfc) + ",";
- n = n + SqlUtil.sql(d) + ")";
+ n = n + Q.sql(Q.editf(DateTime.Now ,"aaaa-mm-dd hh:mm:ss")) + ",";
+ n = n + Q.sql(prog) + ",";
+ n = n + Q.sql(rfc) + ",";
+ n = n + Q.sql(d) + ")";
  if(e2.sql_exec(n) < 0)
   {return "Error INS log3 (" + n + ")=" + e2.err_txt;
   }
@@ -324,7 +324,7 @@ public static string LogToDatabase(SqlSession e2,string prog,string rfc,string d
 public static string[] get_email(SqlSession e2,string emp_id)
 {string m;
  string em_to;
- m=" from empresas where emp_id=" + SqlUtil.sql(emp_id);
+ m=" from empresas where emp_id=" + Q.sql(emp_id);
  em_to=e2.sql_chr("select emp_email_fact " + m);
  string em_to2 =e2.sql_chr("select emp_email "      + m);
  if(em_to == "" && em_to2=="") return null;
@@ -361,10 +361,10 @@ public static string email2(SqlSession e2,string[] quien,string from1,string sub
   }
 
  string m="insert into efact_log.emails (em_to,em_from,em_subject,em_body) values (";
- m=m + SqlUtil.sql(all_to) + ",";
- m=m + SqlUtil.sql(from1) + ",";
- m=m + SqlUtil.sql( subject) + ",";
- m=m + SqlUtil.sql(SqlUtil.sql_encode(body)) + ")";
+ m=m + Q.sql(all_to) + ",";
+ m=m + Q.sql(from1) + ",";
+ m=m + Q.sql( subject) + ",";
+ m=m + Q.sql(Q.sql_encode(body)) + ")";
  sql_s=m;
  if(e2.sql_exec(sql_s) < 0)
     {LogToDatabase(e2,"email2","","Error INS email " + e2.err_txt); return "ERROR";}
@@ -378,10 +378,10 @@ public static string email2(SqlSession e2,string[] quien,string from1,string sub
    {s2=Convert.ToBase64String(buf1);
     conta++;
     m="insert into efact_log.emails_file ( ef_id,ef_line,ef_nom_arch,ef_text) values (";
-    m=m + SqlUtil.sql(id1) + ",";
-    m=m + SqlUtil.sql(conta) + ",";
-    m=m + SqlUtil.sql(arch1) + ",";
-    m=m + SqlUtil.sql(SqlUtil.sql_encode(s2)) + ")";
+    m=m + Q.sql(id1) + ",";
+    m=m + Q.sql(conta) + ",";
+    m=m + Q.sql(arch1) + ",";
+    m=m + Q.sql(Q.sql_encode(s2)) + ")";
     sql_s=m;
     if(e2.sql_exec(sql_s) < 0)
           {LogToDatabase(e2,"email2","","Error INS email_file: " + arch1  + "    ERROR= " + e2.err_txt);}
@@ -391,10 +391,10 @@ public static string email2(SqlSession e2,string[] quien,string from1,string sub
    {s2=Convert.ToBase64String(buf2);
     conta++;
     m="insert into efact_log.emails_file ( ef_id,ef_line,ef_nom_arch,ef_text) values (";
-    m=m + SqlUtil.sql(id1) + ",";
-    m=m + SqlUtil.sql(conta) + ",";
-    m=m + SqlUtil.sql(arch2) + ",";
-    m=m + SqlUtil.sql(SqlUtil.sql_encode(s2)) + ")";
+    m=m + Q.sql(id1) + ",";
+    m=m + Q.sql(conta) + ",";
+    m=m + Q.sql(arch2) + ",";
+    m=m + Q.sql(Q.sql_encode(s2)) + ")";
     sql_s=m;
     if(e2.sql_exec(sql_s) < 0)
           {LogToDatabase(e2,"email2","","Error INS email_file: " + arch2  + "    ERROR=" + e2.err_txt);}
@@ -695,7 +695,7 @@ public static string ReadCertificateStatus(SqlSession e2,string rfc,string num_c
    {error1="2";}
  // verifica rfc y obliga
  string sql="select *  from " + LcoDatabase + ".cert_validos" + error1 + 
-                   " where rv_rfc=" + SqlUtil.sql(rfc) + " and rv_num_cert=" + SqlUtil.sql(num_cert);
+                   " where rv_rfc=" + Q.sql(rfc) + " and rv_num_cert=" + Q.sql(num_cert);
  string err="";
  err=e2.reader2(sql);
  if(err != "") return "ERR " + err; 
@@ -704,7 +704,7 @@ public static string ReadCertificateStatus(SqlSession e2,string rfc,string num_c
  if(!e2.fetch2())
    {e2.close2();
     if(!(e2.sql_num("select count(*) from " + LcoDatabase + ".cert_validos" + error1 + " where rv_rfc=" + 
-               SqlUtil.sql(rfc) ) > 0))
+               Q.sql(rfc) ) > 0))
        {return "402  RFC no esta en Lista de Contribuyentes  " +  rfc;}
     return "306 RFC " + rfc + " no tiene ese Numero Certificado " + num_cert + " en Lista de Contribuyentes";
    }
@@ -727,7 +727,7 @@ public static bool lco_validaRfc(SqlSession e2,string rfc)
    {error1="2";}
  // verifica rfc
  if(!(e2.sql_num("select count(*) from " + LcoDatabase + ".cert_validos" + error1 + 
-              " where rv_rfc=" + SqlUtil.sql(rfc) ) > 0))
+              " where rv_rfc=" + Q.sql(rfc) ) > 0))
        {return false;
        }
  return true;
@@ -744,7 +744,7 @@ public static string lco_valida(SqlSession e2,string rfc,string num_cert,DateTim
  rfc=rfc.ToUpper(); 
  // Rejected before any query; the returned string starts with the tax-authority style code read by
  // err_sat.
- if(!SqlUtil.es_num(num_cert)) return "909 Numero Certficado Invalido " + num_cert;
+ if(!Q.es_num(num_cert)) return "909 Numero Certficado Invalido " + num_cert;
  DateTime inicia,termina;
  error1=ReadCertificateStatus(e2,rfc,num_cert,out obliga,out status,out inicia,out termina);
  if(error1!="") return error1;
@@ -775,7 +775,7 @@ public static string lco_get_cert(SqlSession e2,string rfc)
  if(!(n > 0))
    {error1="2";}
  string q;
- q="select rv_num_cert from " + LcoDatabase + ".cert_validos" + error1 + " where rv_rfc=" + SqlUtil.sql(rfc) + " and rv_status='A' limit 1";
+ q="select rv_num_cert from " + LcoDatabase + ".cert_validos" + error1 + " where rv_rfc=" + Q.sql(rfc) + " and rv_status='A' limit 1";
  return e2.sql_chr(q);
 }
 
@@ -792,10 +792,10 @@ public static bool lco_obligacion(SqlSession e2,string rfc)
  if(!(n > 0))
    {error1="2";}
  // verifica rfc
- if(!(e2.sql_num("select count(*) from " + LcoDatabase + ".cert_validos" + error1 + " where rv_rfc=" + SqlUtil.sql(rfc) ) > 0))
+ if(!(e2.sql_num("select count(*) from " + LcoDatabase + ".cert_validos" + error1 + " where rv_rfc=" + Q.sql(rfc) ) > 0))
        {return false;}
  // verifica si tiene obligacion
- if(!(e2.sql_num("select count(*) from " + LcoDatabase + ".cert_validos" + error1 + " where rv_rfc=" + SqlUtil.sql(rfc) + 
+ if(!(e2.sql_num("select count(*) from " + LcoDatabase + ".cert_validos" + error1 + " where rv_rfc=" + Q.sql(rfc) + 
                   " and rv_obligaciones='1' and rv_status='A' ") >0 )) return false;
  return true;
 }
