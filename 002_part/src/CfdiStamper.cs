@@ -40,8 +40,6 @@ string cbb1="";
 // "CBB" asks for a local QR image instead of a server PDF, so GPDF is sent as NO and cbb1
 // remembers the request.
 if (cbb=="CBB") { cbb1="SI"; cbb="NO"; }
-// A plain "SI" is also sent as NO, so the service is never asked for a PDF from here.
-if (cbb=="SI") cbb="NO";
 
 if (email!="") 
 {

@@ -502,18 +502,16 @@ public static string xml_encode(string s, char tipo)
      }
   }
 
- // With tipo other than 'X' the loop walks the original s and appends a space or '!' to the end of
- // sb for each tab, LF, CR or '|'; those characters were already copied in the first pass, so they
- // stay where they were.
+ // With tipo other than 'X' each tab, LF or CR becomes a space and each '|' a '!', in place.
  if(tipo=='X')                     // no eliminar controles
   {}
- else for(j = 0; j < s.Length;j++)
-  {switch(s[j])
+ else for(j = 0; j < sb.Length;j++)
+  {switch(sb[j])
    {
-    case (char)9:  sb.Append(' '); break;
-    case (char)10: sb.Append(' ') ;break;
-    case (char)13: sb.Append(' '); break;
-    case '|': sb.Append('!'); break;
+    case (char)9:  sb[j]=' '; break;
+    case (char)10: sb[j]=' ' ;break;
+    case (char)13: sb[j]=' '; break;
+    case '|': sb[j]='!'; break;
     }
   }
  return sb.ToString();
@@ -530,16 +528,15 @@ public static string cadena_encode(string s)
  s = Regex.Replace(s," +"," ");
  int j;
  StringBuilder sb = new StringBuilder(s);
- // Same tail-append behavior as xml_encode: replacements for tab, LF, CR and '|' go after the
- // whole string, the originals stay in place.
+ // As in xml_encode: tab, LF and CR become a space and '|' a '!', in place.
  for(j = 0; j < s.Length; j++)
   {
    switch(s[j])
    {
-    case (char)9:  sb.Append(' '); break;
-    case (char)10: sb.Append(' ') ;break;
-    case (char)13: sb.Append(' '); break;
-    case '|': sb.Append('!'); break;
+    case (char)9:  sb[j]=' '; break;
+    case (char)10: sb[j]=' ' ;break;
+    case (char)13: sb[j]=' '; break;
+    case '|': sb[j]='!'; break;
     }
   }
  return sb.ToString();
