@@ -13,6 +13,7 @@ static class Comun
     public const string Rfc = "EEJ010101AA1", Pwd = "12345678a", Host = "stamp.provider.example";
     public static readonly string Raiz = Buscar(AppDomain.CurrentDomain.BaseDirectory);
     public static readonly string Key = Raiz + "/tests/data/csd.key", Cer = Raiz + "/tests/data/csd.cer";
+    public static readonly string Disco = lib_00.AppConfig.disco = Dir();
     public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
 
     static string Buscar(string d) => File.Exists(Path.Combine(d, "cfdi.slnx")) ? d : Buscar(Path.GetDirectoryName(d.TrimEnd('/')));
