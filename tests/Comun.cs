@@ -7,6 +7,10 @@ using lib_rest2;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
 
+// One test at a time: parallel first TLS connections under Mono failed here once, and the DB tests
+// share tables.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 // What the tests share: the test CSD, the stand-in's host, runs of the programs.
 static class Comun
 {
