@@ -92,7 +92,7 @@ namespace lib_canc2
             byte[] data = Encoding.UTF8.GetBytes(xml);
         
             // Prepare the request:
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://signer.example:8080/crypto/rest/xmldsig/sign");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://signer.example:8080/crypto/rest/xmldsig/sign");
             
             request.Headers.Add("private-key", private_key);
             request.Headers.Add("key-password", key_password);
@@ -118,6 +118,7 @@ namespace lib_canc2
                HttpWebResponse wresp;
                Stream response_stream;
                wresp = (HttpWebResponse) ex.Response;
+               if (wresp == null) return ex.Message;
                response_stream = wresp.GetResponseStream();
                
                String error = new StreamReader(response_stream).ReadToEnd();

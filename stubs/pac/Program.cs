@@ -1,6 +1,7 @@
 // Stand-in for the outside services that can't be had here: the stamping service (sellar.aspx,
 // timbrar.aspx), the cancellation service (UUID.aspx, cancelar.aspx, AcuseSat.aspx) and the XML
-// signer on port 8080. It does the work of the calls made, with its own key; state lives in memory.
+// signer on port 8080, all over HTTPS. It does the work of the calls made, with its own key; state
+// lives in memory.
 // Errors are HTTP 200 with a body starting "@@", as the callers expect.
 using System.Collections.Concurrent;
 using System.Net;
@@ -22,7 +23,7 @@ builder.WebHost.ConfigureKestrel(k =>
 {
     var tls = X509Certificate2.CreateFromPemFile(args[0], args[1]);
     k.Listen(IPAddress.Loopback, 443, o => o.UseHttps(tls));
-    k.Listen(IPAddress.Loopback, 8080);
+    k.Listen(IPAddress.Loopback, 8080, o => o.UseHttps(tls));
 });
 var app = builder.Build();
 
