@@ -190,38 +190,38 @@ public class InvoiceCanceller
             }
 
 
-            byte[] data;
+            byte[] data = null;
             try {
                 s = CAN3.canc_pdf(acuse_cancelar, out data, null, false);
             } catch (Exception ex) {
                 WriteLog ("Error generar PDF : " + ex.ToString ());
-                return;
+                s = ex.Message;
             }
 
-            // Both a returned message and empty output count as a PDF failure.
+            // Both a returned message and empty output count as a PDF failure; the status file is
+            // still written below.
             b = ((s != "")   || data == null || data.Length < 1);
             if (b) {
                 WriteLog ("Error generar PDF 114: " + s);
-                return;
-            }
+            } else {
+                temp_npdf = dir + "CANC_" + UUID + ".pdf";
+                if (File.Exists(temp_npdf))
+                {
+                    File.Delete(temp_npdf);
+                }
 
-            temp_npdf = dir + "CANC_" + UUID + ".pdf";
-            if (File.Exists(temp_npdf))
-            {
-                File.Delete(temp_npdf);
-            }
-
-            s = CfdiUtil.saveFile5 (temp_npdf, data);
-            if (s != "")
-            {
-                WriteLog("\nError Grabar archivo PDF " + temp_npdf + "\n");
+                s = CfdiUtil.saveFile5 (temp_npdf, data);
+                if (s != "")
+                {
+                    WriteLog("\nError Grabar archivo PDF " + temp_npdf + "\n");
+                }
             }
 
 
         }
 
         // The status file is written after the receipt branch, whether or not the cancellation
-        // succeeded. The earlier returns on XML or PDF failure leave it unwritten.
+        // succeeded. Only the earlier return on an XML save failure leaves it unwritten.
         string temp_nsat = dir + "CANC_" + UUID + ".sat";
         if (File.Exists(temp_nsat))
         {
