@@ -19,6 +19,8 @@ public class CfdiUtilTest
         Assert.Equal("Jos\u00c3\u00a9", CfdiUtil.lee_arch(f));
         Assert.Equal("", CfdiUtil.saveFile5(f, new byte[] { 65 }));
         Assert.Equal(new byte[] { 65 }, CfdiUtil.file_bytes(f));
+        using (new FileStream(f, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+            Assert.Equal(new byte[] { 65 }, CfdiUtil.file_bytes(f));
         Assert.Equal("", CfdiUtil.borra3(d, Rfc, "2011-10", "u.xml"));
         Assert.False(File.Exists(f));
         Assert.Null(CfdiUtil.file_bytes(f));
@@ -75,7 +77,7 @@ public class CfdiUtilTest
         Assert.Equal(error, CfdiUtil.str_dt2("mal"));
         Assert.Equal(dt.Date, CfdiUtil.ParseDateYmd("20111005"));
         Assert.Equal(dt.Date, CfdiUtil.ParseDateYmd("2011-10-05"));
-        foreach (string s in new[] { "2011105", "2011-1x-05", "1899-10-05", "2011-00-05", "2011-10-32" })
+        foreach (string s in new[] { "2011105", "2011-1x-05", "1899-10-05", "2011-00-05", "2011-10-32", "2011-02-30" })
             Assert.Equal(error, CfdiUtil.ParseDateYmd(s));
         Assert.Matches("^[0-9]{18}$", CfdiUtil.nom_hora());
         Assert.Equal("date_format(x,'%Y-%m-%d')", CfdiUtil.FormatDateDay("x"));
@@ -89,7 +91,7 @@ public class CfdiUtilTest
         foreach (string u in new[] { null, "26485270-6647-4D97-A7AB-7578DDAC3F5", "26485270x6647-4D97-A7AB-7578DDAC3F52", "26485270-6647-4D97-A7AB-7578DDAC3F5-" })
             Assert.False(CfdiUtil.valida_uuid(u));
         Assert.True(CfdiUtil.valida_email("ana.p_1@mi-dominio.com.mx"));
-        foreach (string e in new[] { "a@b", "ab.mx", "a@@b.mx", "a@b@c.mx", "a@b.mx.", "a'@b.mx", "a..b@c.mx", "a@b.mx;c@d.mx" })
+        foreach (string e in new[] { "a@b", "ab.mx", "a@@b.mx", "a@b@c.mx", "a@b.mx.", "a'@b.mx", "a..b@c.mx", "a@b.mx;c@d.mx", "a b@c.mx", "a<b>@c.mx" })
             Assert.False(CfdiUtil.valida_email(e));
         Assert.Matches("^[a-zA-Z0-9]{9}$", CfdiUtil.gen_pwd("u", "n"));
         Assert.Equal("", CfdiUtil.gen_pwd("", "n"));

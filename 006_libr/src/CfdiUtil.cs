@@ -68,10 +68,10 @@ public static string lee_arch_ut8(string arch)  /* lee un archivo y lo pasa a un
 public static byte[] file_bytes(string archivo)
 {byte[] B;
  try {
-  FileStream f = File.Open(archivo,FileMode.Open);
-  B = new byte[f.Length];
-  f.Read(B,0,(int)f.Length);
-  f.Close();
+  using(FileStream f = File.Open(archivo,FileMode.Open,FileAccess.Read,FileShare.ReadWrite))
+  {B = new byte[f.Length];
+   f.Read(B,0,(int)f.Length);
+  }
   return B;
  }catch(System.Exception){return null;}
 }
@@ -129,13 +129,13 @@ public static string saveFile3(string dir,string rfc,string fech,string uuid,str
 public static string saveFile5(string fname,byte[] b)
 {
  try{
-  // Deletes first, so Append mode acts as a fresh write; if the delete fails the bytes are added
-  // to the end of the old content.
+  // Deletes first; Create mode also empties a file that could not be deleted, so old content never
+  // stays.
   if(File.Exists(fname)) 
     {try {File.Delete(fname);} catch(System.Exception){}
     }
   FileStream f;
-  f=new FileStream(fname,FileMode.Append);
+  f=new FileStream(fname,FileMode.Create);
   f.Write(b,0,b.Length);
   f.Close();  
  return "";
@@ -228,9 +228,8 @@ public static DateTime ParseDateYmd(string val)
   else return dt;
   if(aaaa < 1900) return dt;
   if(mm < 1 || mm > 12) return dt;
-  // Day only checked against 1..31, so "2011-02-30" passes here and the DateTime constructor then
-  // throws.
-  if(dd < 1 || dd > 31) return dt;
+  // A day past the month's end, such as "2011-02-30", also gives the default.
+  if(dd < 1 || dd > DateTime.DaysInMonth(aaaa,mm)) return dt;
   dt=new DateTime(aaaa,mm,dd);
   return dt;
 }
@@ -329,10 +328,10 @@ public static string[] get_email(SqlSession e2,string emp_id)
  string em_to2 =e2.sql_chr("select emp_email "      + m);
  if(em_to == "" && em_to2=="") return null;
  // When one address string already contains the other, only the first list is kept; otherwise both
- // are joined with ';'. If emp_email_fact is empty it still gets a leading ';', giving an empty
- // first entry.
+ // are joined with ';'. An empty emp_email_fact leaves emp_email alone.
  if(em_to.Contains(em_to2))
   {}
+ else if(em_to == "") em_to=em_to2;
  else em_to=em_to + ";" + em_to2;
  string[] v;
  v=em_to.Split(';');
@@ -557,8 +556,8 @@ public static bool valida_uuid(string uuid)
  foreach(char c in uuid)
   {j++;
    if(c >= '0' && c <= '9') continue;
-   if(c >= 'A' && c <= 'Z') continue;
-   if(c >= 'a' && c <= 'z') continue;
+   if(c >= 'A' && c <= 'F') continue;
+   if(c >= 'a' && c <= 'f') continue;
    if(c == '-' && (j == 8 || j == 13 || j == 18 || j == 23)) continue;
    return false;
   }
@@ -593,9 +592,10 @@ public static bool valida_email(string s)
    if(Char.IsLetterOrDigit(c)) continue;
    switch(c)
      {case '.': case '_':  case '-': 
-      case '$': case '%':
+      case '$': case '%': case '@':
       continue;
      }
+   return false;
   }
  if(n > 1) return false; 
  char z=s[s.Length - 1]; if(z == '.' || z=='@') return false;
