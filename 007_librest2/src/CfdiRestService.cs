@@ -86,7 +86,14 @@ namespace lib_rest2
                 dataStream.Write(byteArray, 0, byteArray.Length);
                 dataStream.Close();
 
-                resp = (HttpWebResponse)req.GetResponse();
+                try
+                {
+                    resp = (HttpWebResponse)req.GetResponse();
+                }
+                catch (WebException we) when (we.Response != null)
+                {
+                    resp = (HttpWebResponse)we.Response;
+                }
 
                 cadena = resp.GetResponseHeader("cadena");
                 saldo1 = resp.GetResponseHeader("saldo");
@@ -130,6 +137,10 @@ namespace lib_rest2
                 Console.WriteLine("Error CFDI TXM " + host + "   err=" + ex.ToString() + "\n\n");
                 return "ERR-TXM  " + url + "\n" + ex.ToString();
             }
+            finally
+            {
+                if (resp != null) resp.Close();
+            }
             return "";
         }
 
@@ -161,7 +172,14 @@ namespace lib_rest2
                 dataStream.Write(byteArray, 0, byteArray.Length);
                 dataStream.Close();
 
-                resp = (HttpWebResponse)req.GetResponse();
+                try
+                {
+                    resp = (HttpWebResponse)req.GetResponse();
+                }
+                catch (WebException we) when (we.Response != null)
+                {
+                    resp = (HttpWebResponse)we.Response;
+                }
                 cod_stat = resp.StatusCode;
 
                 StreamReader strm = new StreamReader(resp.GetResponseStream());
@@ -199,6 +217,10 @@ namespace lib_rest2
             {
                 Console.WriteLine("lib_rest2: Error CANC TXM " + host + "   err=" + ex.ToString() + "\n\n");
                 return "Error Transmitir Cancelacion Comercio Digital";
+            }
+            finally
+            {
+                if (resp != null) resp.Close();
             }
             return "";
         }
@@ -303,6 +325,10 @@ namespace lib_rest2
                 err = "Error CANC TXM " + url + "   err=" + ex.ToString() + "\n\n";
                 return "Error Transmitir Cancelacion Comercio Digital";
             }
+            finally
+            {
+                if (resp != null) resp.Close();
+            }
         }
 
         public static string ws_acuse_sat(string host, string rfc, string pwd, string uuid, out string xml_acuse)
@@ -327,7 +353,14 @@ namespace lib_rest2
                 req.Timeout = 90000;
                 req.ContentLength = 0;
 
-                resp = (HttpWebResponse)req.GetResponse();
+                try
+                {
+                    resp = (HttpWebResponse)req.GetResponse();
+                }
+                catch (WebException we) when (we.Response != null)
+                {
+                    resp = (HttpWebResponse)we.Response;
+                }
 
                 cod_stat = resp.StatusCode;
 
@@ -366,6 +399,10 @@ namespace lib_rest2
             {
                 Console.WriteLine("Error CFDI TXM " + host + "   err=" + ex.ToString() + "\n\n");
                 return "ERR-TXM  " + url + "\n" + ex.ToString();
+            }
+            finally
+            {
+                if (resp != null) resp.Close();
             }
         }
 
@@ -489,7 +526,7 @@ namespace lib_rest2
         {
             try
             {
-                FileStream fs = File.Open(archivo, FileMode.Open);
+                FileStream fs = File.Open(archivo, FileMode.Open, FileAccess.Read);
                 byte[] keyFilePEM = new byte[fs.Length];
                 fs.Read(keyFilePEM, 0, (int)fs.Length);
                 fs.Close();
