@@ -38,7 +38,7 @@ namespace lib_q
             va4 = p.Request.Url.ToString().ToLower();                
             if (va3 == va4) return 0;
                                     
-            if (va4 == url_default) 
+            if (va4 == url_default || new Uri(va4).AbsolutePath.EndsWith("/" + url_default.ToLower())) 
             {
                 u1.Clear();u2.Clear();
                 return 0;
