@@ -45,6 +45,7 @@ namespace lib_canc3
 
                     // A negative iok stops the receipt, and the code is returned as the message.
                     iok = pdfi.pg_image3(img, 700, 20, 1200, 300, "JPG");
+                    img.Dispose(); mstream1.Dispose();
                     if (iok < 0) return "Error " + iok;
                 }
 
