@@ -86,14 +86,7 @@ namespace lib_rest2
                 dataStream.Write(byteArray, 0, byteArray.Length);
                 dataStream.Close();
 
-                try
-                {
-                    resp = (HttpWebResponse)req.GetResponse();
-                }
-                catch (WebException we) when (we.Response != null)
-                {
-                    resp = (HttpWebResponse)we.Response;
-                }
+                resp = get_respuesta(req);
 
                 cadena = resp.GetResponseHeader("cadena");
                 saldo1 = resp.GetResponseHeader("saldo");
@@ -172,14 +165,7 @@ namespace lib_rest2
                 dataStream.Write(byteArray, 0, byteArray.Length);
                 dataStream.Close();
 
-                try
-                {
-                    resp = (HttpWebResponse)req.GetResponse();
-                }
-                catch (WebException we) when (we.Response != null)
-                {
-                    resp = (HttpWebResponse)we.Response;
-                }
+                resp = get_respuesta(req);
                 cod_stat = resp.StatusCode;
 
                 StreamReader strm = new StreamReader(resp.GetResponseStream());
@@ -353,14 +339,7 @@ namespace lib_rest2
                 req.Timeout = 90000;
                 req.ContentLength = 0;
 
-                try
-                {
-                    resp = (HttpWebResponse)req.GetResponse();
-                }
-                catch (WebException we) when (we.Response != null)
-                {
-                    resp = (HttpWebResponse)we.Response;
-                }
+                resp = get_respuesta(req);
 
                 cod_stat = resp.StatusCode;
 
@@ -520,6 +499,19 @@ namespace lib_rest2
                 }
             }
             return new DateTime(1900, 1, 1, 0, 0, 0);
+        }
+
+        // A reply with a status other than 200 comes inside the WebException; it is read as the reply.
+        static HttpWebResponse get_respuesta(HttpWebRequest req)
+        {
+            try
+            {
+                return (HttpWebResponse)req.GetResponse();
+            }
+            catch (WebException we) when (we.Response != null)
+            {
+                return (HttpWebResponse)we.Response;
+            }
         }
 
         public static byte[] file_bytes(string archivo)
